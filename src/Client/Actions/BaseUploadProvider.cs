@@ -1,0 +1,647 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using PriraTor.Connectors.Norvetra.Library;
+using PriraTor.Connectors.Norvetra.UI;
+using PriraTor.Connectors.Sdk.Client;
+using PriraTor.Connectors.Sdk.Client.Actions.Upload;
+using PriraTor.Connectors.Sdk.Common;
+using PriraTor.Connectors.Sdk.Core;
+using PriraTor.Connectors.Sdk.UI;
+using PriraTor.Connectors.Sdk.UI.BrowseWindow;
+using PriraTor.Connectors.Sdk.UI.BrowseWindow.Presenters;
+using PriraTor.WebApps.Api;
+using PriraTor.WebApps.Metadata;
+using PriraTor.WebApps.Metadata.Values;
+using PriraTor.WebApps.Pages;
+using PriraTor.WebApps.Pages.Indexing;
+using PriraTor.Connectors.Sdk.UI.Shared.Common;
+
+#nullable disable
+
+namespace PriraTor.Connectors.Norvetra.Client.Actions
+{
+  internal abstract class BaseUploadProvider
+  {
+    internal readonly Connector _connector;
+
+    public BaseUploadProvider(Connector connector)
+    {
+      this._connector = connector;
+    }
+
+    public virtual bool SettingDefinitions(IContext context, ISettings upload_settings)
+    {
+      // The browse handler is attached each time definitions are built; building them twice on the
+      // same settings runs OnBrowseSetting twice per click.
+      upload_settings.SettingBrowsing += new EventHandler<SettingBrowsingEventArgs>(this.OnBrowseSetting);
+      return BaseUploadProvider.BaseSettings.BaseSettingDefinitions(context, upload_settings);
+    }
+
+    private void OnBrowseSetting(object sender, SettingBrowsingEventArgs e)
+    {
+      try
+      {
+        BaseUploadProvider.BaseSettings baseSettings = new BaseUploadProvider.BaseSettings();
+        baseSettings.Load(e.ActionSettings);
+        // No field set exists while editing settings, so connection parameters come from the
+        // settings alone.
+        ConnectionParamsBase connectionParams = this.GetConnectionParams(baseSettings.MergeConnection, (IContext) e.Context, e.ConnectionSettings, e.ActionSettings, (IFieldSet) null);
+        INorvetraClient client;
+        if (!this._connector.CreateClient((IContext) e.Context, connectionParams, out client))
+        {
+          // Cancel keeps the old setting value when no client can be made.
+          e.Cancel = true;
+        }
+        else
+        {
+          // Only the PageId setting opens the page browser; other browse settings leave the value
+          // as it was.
+          if (e.CurrentSetting.Id == "PageId")
+          {
+            // Both page kinds are browsable. No start item is passed here, unlike the field
+            // browse, which opens on the current page.
+            BrowseWindowPresenter browseWindowPresenter = new BrowseWindowPresenter((IBrowseWindowBaseMediator)new NorvetraBrowseWindowMediator(client, BrowseTypes.DFA_PAGE, BrowseTypes.RIA_PAGE), (string) null);
+            IndexingPage result = (IndexingPage) null;
+            bool? nullable = DialogUtil.ShowBrowseWindow<BrowseWindowPresenter, IndexingPage>(browseWindowPresenter, e.Context, (ISetting) baseSettings.FormPosition, out result);
+            // The dialog result is a nullable bool; only an explicit true (OK) is used, and both
+            // cancel and close give no change.
+            if (nullable.GetValueOrDefault() == true & nullable.HasValue)
+            {
+              ItemMonikerString itemMonikerString = new ItemMonikerString()
+              {
+                Id = ((Page) result).Id,
+                Name = ((Page) result).Name
+              };
+              ((ILogger) e.Context).LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id, new object[0]);
+              // The stored value is a serialised id and name pair, read back by
+              // ItemMonikerString.DeserialiseOrNull in BaseSettings.Load.
+              e.NewValue = itemMonikerString.Serialise();
+            }
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        ((ILogger) e.Context).LogException(LogLevel.Critical, ex);
+        e.Context.LogUserErrorMessage("OnBrowseSetting Ex: " + ex.Message, Array.Empty<object>());
+        // Any failure cancels the browse, so a half-finished pick is never stored.
+        e.Cancel = true;
+      }
+    }
+
+    public abstract ConnectionParamsBase GetConnectionParams(bool merge_settings, IContext context, ISettings connection_settings, ISettings upload_settings, IFieldSet current_field_set);
+
+    public virtual ActionResult GetBuiltinUploadFields(
+      IContext context,
+      ISettings connection_settings,
+      ISettings upload_settings,
+      IFieldSetDefinition upload_field_set)
+    {
+      return BaseUploadProvider.BaseFields.BaseGetBuiltinUploadFields(context, connection_settings, upload_settings, upload_field_set);
+    }
+
+    public virtual IFieldSet GetConnectionFieldset(IContext context, IFieldSet upload_field_set)
+    {
+      IFieldSet connectionFieldset;
+      // Walks up to the root field set, which holds the connection-level fields.
+      for (connectionFieldset = upload_field_set; connectionFieldset.Parent != null; connectionFieldset = connectionFieldset.Parent)
+        ;
+      return connectionFieldset;
+    }
+
+    public abstract ActionResult UploadDocument(
+      IContext context,
+      ISettings connection_settings,
+      ISettings upload_settings,
+      IFieldSet upload_field_set,
+      string document_path,
+      string index_file_path,
+      IDocumentReferenceCollection document_references,
+      IDocumentInfo document_info);
+
+    public virtual ActionResult GetCustomUploadFields(
+      IContext context,
+      ISettings connection_settings,
+      ISettings upload_settings,
+      IFieldSet current_field_set,
+      ICustomFields custom_fields)
+    {
+      try
+      {
+        INorvetraClient client;
+        BaseUploadProvider.BaseSettings settings = new BaseUploadProvider.BaseSettings();
+        settings.Load(upload_settings);
+        ConnectionParamsBase connection_params = this.GetConnectionParams(settings.MergeConnection, context, connection_settings, upload_settings, current_field_set);
+        if (!this._connector.CreateClient(context, connection_params, out client))
+          return ActionResult.Error;
+        // Custom fields are only built for the top-level field set (no parent) and only once a
+        // page has been chosen; nested field sets and an unset page return Nothing rather than
+        // Success.
+        if (connection_params.PageId?.Id != null && current_field_set.Parent == null)
+        {
+          // Task.Run moves the async call off the calling thread before blocking on Result, so
+          // continuations that need the caller's synchronization context cannot deadlock against
+          // this wait.
+          ClientResult<IEnumerable<MetadataDefinitionModel>> uploadFields = Task.Run(() => client.GetUploadFieldsAsync(connection_params.PageId.Id, default(CancellationToken))).Result;
+          // A failed fetch still returns Success below, so the step goes on with only the built-in
+          // fields.
+          if (uploadFields.Success)
+          {
+            BaseUploadProvider.CustomFieldsBuilder builder = new BaseUploadProvider.CustomFieldsBuilder((ILogger) context);
+            builder.Build(uploadFields.Value, custom_fields);
+          }
+          return ActionResult.Success;
+        }
+        return ActionResult.Nothing;
+      }
+      catch (Exception ex)
+      {
+        ((ILogger) context).LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("GetCustomUploadFields Ex: " + ex.Message, Array.Empty<object>());
+        return ActionResult.Error;
+      }
+    }
+
+    public virtual ActionResult BrowseStaticFieldValue(
+      IContext context,
+      ISettings connection_settings,
+      ISettings upload_settings,
+      IFieldSet current_field_set,
+      string field_name,
+      ref string field_value)
+    {
+      try
+      {
+        BaseUploadProvider.BaseSettings settings = new BaseUploadProvider.BaseSettings();
+        settings.Load(upload_settings);
+        ConnectionParamsBase connectionParams = this.GetConnectionParams(settings.MergeConnection, context, connection_settings, upload_settings, current_field_set);
+        INorvetraClient client;
+        if (!this._connector.CreateClient(context, connectionParams, out client))
+          return ActionResult.Error;
+        // The overload below opens the dialog and reuses the client and parameters made here.
+        return this.BrowseStaticFieldValue(context, client, connectionParams, settings, field_name, ref field_value);
+      }
+      catch (Exception ex)
+      {
+        ((ILogger) context).LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+        return ActionResult.Error;
+      }
+    }
+
+    public virtual ActionResult BrowseStaticFieldValue(
+      IContext context,
+      INorvetraClient client,
+      ConnectionParamsBase connection_params,
+      BaseUploadProvider.BaseSettings settings,
+      string field_name,
+      ref string field_value)
+    {
+      try
+      {
+        if (field_name == "PageId")
+        {
+          BrowseWindowPresenter browseWindowPresenter = new BrowseWindowPresenter(new NorvetraBrowseWindowMediator(client, BrowseTypes.DFA_PAGE, BrowseTypes.RIA_PAGE), connection_params.PageId?.Id);
+          IndexingPage result = (IndexingPage) null;
+          bool? nullable = DialogUtil.ShowBrowseWindow<BrowseWindowPresenter, IndexingPage>(browseWindowPresenter, context, (ISetting) settings.FormPosition, out result);
+          if (nullable.GetValueOrDefault() == true & nullable.HasValue)
+          {
+            ItemMonikerString itemMonikerString = new ItemMonikerString()
+            {
+              Id = ((Page) result).Id,
+              Name = ((Page) result).Name
+            };
+            ((ILogger) context).LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id, new object[0]);
+            field_value = itemMonikerString.Serialise();
+            // Success means field_value changed; Nothing means it was left as it was, either
+            // cancelled or not the PageId field.
+            return ActionResult.Success;
+          }
+        }
+        return ActionResult.Nothing;
+      }
+      catch (Exception ex)
+      {
+        ((ILogger) context).LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+        return ActionResult.Error;
+      }
+    }
+
+    public class BaseSettings
+    {
+      private const string FORM_POSITION = "FormPosition";
+      private const string MERGE_CONNECTION = "MergeConnection";
+
+      public ISetting FormPosition { get; private set; }
+
+      public ItemMonikerString PageId { get; private set; }
+
+      public bool MergeConnection
+      {
+        get;
+        private set;
+      }
+
+      public virtual void Load(ISettings action_settings)
+      {
+        this.FormPosition = action_settings[FORM_POSITION];
+        // An empty or unreadable value gives a null PageId instead of an exception.
+        this.PageId = ItemMonikerString.DeserialiseOrNull(((ISettingBase)action_settings["PageId"]).Value);
+        this.MergeConnection = ((ISettingBase)action_settings[MERGE_CONNECTION]).Checked;
+      }
+
+      public static bool BaseSettingDefinitions(IContext context, ISettings upload_settings)
+      {
+        upload_settings.AddTextSetting(FORM_POSITION, "Form Position", "", ConnectorTextBoxValidations.None, "", "", "");
+        upload_settings.AddBrowseSetting("PageId", "Page Id", "Page Id", ConnectorBrowseButtons.None, ConnectorEditModes.None, "", "", "");
+        // Off by default: connection parameters come from the connection settings unless this is
+        // checked.
+        upload_settings.AddCheckBoxSetting(MERGE_CONNECTION, "Merge Connection parameters", "Merge Connection parameters from both connection settings and upload fields", "true", "false", false, "","");
+        // FormPosition is kept only to store the browse window's place between openings, so it is
+        // hidden from the user.
+        upload_settings[FORM_POSITION].Visible = false;
+        return true;
+      }
+    }
+
+    public class BaseFields
+    {
+      internal const string SINGLE = "Single";
+      internal const string MULTI = "Multi";
+      internal const string OBJECT = "Object";
+      internal static readonly string[] STRING_FIELD_TYPES = new string[1]
+      {
+        "String"
+      };
+      internal static readonly string[] BOOLEAN_FIELD_TYPES = new string[1]
+      {
+        "Boolean"
+      };
+      internal static readonly string[] ALL_FIELD_TYPES = new string[2]
+      {
+        "String",
+        "Boolean"
+      };
+      internal const string FIELD_TYPE_STRING = "String";
+      internal const string FIELD_TYPE_BOOLEAN = "Boolean";
+
+      public IFieldSet ActionFieldSet { get; }
+
+      internal string GetFieldValue(
+        string field_name,
+        string default_value = "",
+        IFieldSet field_set = null)
+      {
+        field_set = field_set ?? this.ActionFieldSet;
+        string s = field_set.Fields[field_name].Value;
+        // Null and empty values are both replaced by the default, so a field left blank cannot be
+        // told apart from one never filled.
+        if (string.IsNullOrEmpty(s))
+          s = default_value;
+        return s;
+      }
+
+      public BaseFields(IFieldSet action_field_set)
+      {
+        this.ActionFieldSet = action_field_set;
+      }
+
+      public IMetadataCollection ReadActionFields()
+      {
+        return this.ReadActionFields(this.ActionFieldSet);
+      }
+
+      public IMetadataCollection ReadActionFields(IFieldSet field_set)
+      {
+        // Keys compare without regard to case, so two custom fields whose names differ only in
+        // case collide, and Dictionary.Add throws on that duplicate.
+        Dictionary<string, IMetaDataItem> values = new Dictionary<string, IMetaDataItem>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        foreach (ITargetField customField in (IEnumerable<ITargetField>)field_set.CustomFields)
+        {
+          if (!customField.IsIgnored)
+          {
+            SingleMetadataItem singleFields = this.ReadSingleFields(customField);
+            values.Add(singleFields.Id, (IMetaDataItem)singleFields);
+          }
+        }
+        foreach (IFieldSet customFieldSet in (IEnumerable<IFieldSet>)field_set.CustomFieldSets)
+        {
+          if (!customFieldSet.IsIgnored)
+          {
+            switch (((IReadOnlyFieldDefinitionObject)customFieldSet.Definition).TemplateName)
+            {
+              // Several Multi sets with the same name are merged into one collection, items
+              // appended in set order, instead of colliding on Add.
+              case "Multi":
+                CollectionMetadataItem multiFields = this.ReadMultiFields(customFieldSet);
+                IMetaDataItem metaDataItem;
+                if (values.TryGetValue(multiFields.Id, out metaDataItem))
+                {
+                  // The existing entry may come from a single field of the same name; then the
+                  // cast yields null and the merge cannot append to it.
+                  CollectionMetadataItem collectionMetadataItem = metaDataItem as CollectionMetadataItem;
+                  foreach (IMetaDataItem metaDataItem1 in multiFields)
+                    collectionMetadataItem.Add(metaDataItem1);
+                  break;
+                }
+                values.Add(multiFields.Id, (IMetaDataItem)multiFields);
+                break;
+              case "Object":
+                ObjectMetadataItem objectFields = this.ReadObjectFields(customFieldSet);
+                // Object sets are not merged; a second item with the same name throws.
+                values.Add(objectFields.Id, (IMetaDataItem)objectFields);
+                break;
+            }
+          }
+        }
+        // Output order follows the dictionary's values, not the order of the field definitions.
+        return (IMetadataCollection)new MetadataCollection((IEnumerable<IMetaDataItem>)values.Values);
+      }
+
+      public SingleMetadataItem ReadSingleFields(ITargetField field)
+      {
+        return new SingleMetadataItem(field.Name, (string)null)
+        {
+          Name = field.Name,
+          Value = field.Value
+        };
+      }
+
+      public CollectionMetadataItem ReadMultiFields(IFieldSet field_view)
+      {
+        List<IMetaDataItem> values = new List<IMetaDataItem>();
+        foreach (IFieldObject field1 in (IEnumerable<IFieldObject>)field_view)
+        {
+          if (!field1.IsIgnored)
+          {
+            if (field1 is ITargetField field2)
+            {
+              SingleMetadataItem singleFields = this.ReadSingleFields(field2);
+              values.Add((IMetaDataItem)singleFields);
+            }
+            else if (field1 is IFieldSet field4)
+            {
+              // Inside a Multi only Object sets may be nested; any other template stops the whole
+              // read with an exception.
+              if (field4.Definition.TemplateName != "Object")
+                throw new Exception("Invalid template type, only object is supported");
+              ObjectMetadataItem objectFields = this.ReadObjectFields(field4);
+              values.Add((IMetaDataItem)objectFields);
+            }
+          }
+        }
+        return new CollectionMetadataItem(field_view.Name, (IEnumerable<IMetaDataItem>)values)
+        {
+          Name = field_view.Name
+        };
+      }
+
+      public ObjectMetadataItem ReadObjectFields(IFieldSet field_set)
+      {
+        ObjectMetadataItem objectMetadataItem = new ObjectMetadataItem(field_set.Name)
+        {
+          Name = field_set.Name
+        };
+        // Plain fields of an object are taken even when marked ignored; only child sets are
+        // checked for IsIgnored.
+        foreach (ITargetField field in (IEnumerable<ITargetField>)field_set.Fields)
+        {
+          SingleMetadataItem singleFields = this.ReadSingleFields(field);
+          objectMetadataItem.Add((IMetaDataItem)singleFields);
+        }
+        // Child sets are taken in natural name order, so "Item2" comes before "Item10", which
+        // gives collection items a steady order.
+        foreach (IFieldSet fieldSet in field_set.FieldSets.OrderBy<IFieldSet, string>((Func<IFieldSet, string>)(i => i.Name), (IComparer<string>)new NaturalComparer()))
+        {
+          if (!fieldSet.IsIgnored)
+          {
+            string templateName = fieldSet.Definition.TemplateName;
+            ObjectMetadataItem fields1;
+            CollectionMetadataItem fields2;
+            switch (templateName)
+            {
+              case "Multi":
+                fields2 = this.ReadMultiFields(fieldSet);
+                objectMetadataItem.Add((IMetaDataItem)fields2);
+                break;
+              case "Object":
+                fields1 = this.ReadObjectFields(fieldSet);
+                objectMetadataItem.Add((IMetaDataItem)fields1);
+                break;
+            }
+          }
+        }
+        return objectMetadataItem;
+      }
+
+      public static ActionResult BaseGetBuiltinUploadFields(
+        IContext context,
+        ISettings connection_settings,
+        ISettings upload_settings,
+        IFieldSetDefinition upload_field_set)
+      {
+        // Upload fields take only string values, though Boolean type lists are also declared.
+        upload_field_set.AvailableFieldTypes = (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES;
+        // Users may type their own field names besides the built-ins and those made from page
+        // metadata.
+        upload_field_set.AllowArbitraryFieldNameEntry = true;
+        upload_field_set.AddField("ServerUrl", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
+        upload_field_set.AddField("ApiKey", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
+        // PageId has a null default here while the other built-ins use an empty string.
+        upload_field_set.AddField("PageId", (string)null, false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
+
+        static void AppendSingleTemplate(IFieldTemplates templates)
+        {
+          templates.AddField("Single", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None);
+        }
+
+        // Multi and Object call each other, so depth is what stops the template nesting. Starting
+        // at 1, each Multi and Object level adds one, and anything past 3 is not added; a
+        // top-level Multi holds an Object, which holds one more Multi, and that Multi's Object is
+        // not created.
+        static void AppendMultiTemplate(IFieldTemplates templates, int depth)
+        {
+          if (depth > 3)
+            return;
+          IFieldSetDefinition fieldSet = templates.AddFieldSet("Multi", (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
+          ++depth;
+          AppendObjectTemplate(fieldSet.Templates, depth);
+        }
+
+        static void AppendObjectTemplate(IFieldTemplates templates, int depth)
+        {
+          if (depth > 3)
+            return;
+          IFieldSetDefinition fieldSet = templates.AddFieldSet("Object", (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
+          ++depth;
+          AppendSingleTemplate(fieldSet.Templates);
+          AppendMultiTemplate(fieldSet.Templates, depth);
+        }
+
+        AppendSingleTemplate(upload_field_set.Templates);
+        // Both recursions start at depth 1, so a top-level Multi and a top-level Object each nest
+        // to the same limit.
+        AppendMultiTemplate(upload_field_set.Templates, 1);
+        AppendObjectTemplate(upload_field_set.Templates, 1);
+        return ActionResult.Success;
+      }
+
+      internal static void df(IFieldTemplates templates)
+      {        
+        templates.AddField("Single", "", false, (IEnumerable<string>) BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None);
+      }
+    }
+
+    private class CustomFieldsBuilder
+    {
+      private readonly ILogger _logger;
+
+      public CustomFieldsBuilder(ILogger logger)
+      {
+        // The logger is required because every append step writes a trace line.
+        this._logger = logger != null ? logger : throw new ArgumentNullException(nameof (logger));
+      }
+
+      public void Build(
+        IEnumerable<MetadataDefinitionModel> metadata_definitions,
+        ICustomFields target_view)
+      {
+        this.FillObject(metadata_definitions, (IFieldsView<IFieldDefinitionObject>) target_view);
+      }
+
+      private static void ThrowUnsupportedFieldViewTypeException(
+        IFieldsView<IFieldDefinitionObject> target_view)
+      {
+        // Only the top-level custom fields and field set definitions can take children; any other
+        // view type stops the build.
+        throw new Exception("Field view type '" + target_view.GetType().Name + "' is not supported.");
+      }
+
+      private void AppendSingle(
+        SingleMetadataDefinitionModel single_definition,
+        IFieldsView<IFieldDefinitionObject> target_view)
+      {
+        // Names already present, whether entered by the user or built on an earlier pass, are kept
+        // as they are, so running the build again adds only what is missing.
+        if (target_view.Contains(single_definition.Id))
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Skipping single metadata definition '" + single_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
+        }
+        else
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding single metadata definition '" + single_definition.Id + "'", Array.Empty<object>());
+          if (target_view is ICustomFields customFields2)
+            customFields2.AddField(single_definition.Id, "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, false);
+          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
+            fieldSetDefinition2.AddField(single_definition.Id, "", false, (IEnumerable<string>) BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, false);
+          else
+            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+        }
+      }
+
+      private void AppendCollection(
+        CollectionMetadataDefinitionModel collection_definition,
+        IFieldsView<IFieldDefinitionObject> target_view)
+      {
+        IFieldSetDefinition fieldSetDefinition1 = (IFieldSetDefinition) null;
+        if (target_view.Contains(collection_definition.Id))
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding collection metadata definition '" + collection_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
+          fieldSetDefinition1 = target_view[collection_definition.Id] as IFieldSetDefinition;
+          // An existing field of the same name is reused only if it was made from the Multi
+          // template; anything else is left untouched and its members are not filled.
+          if (fieldSetDefinition1.TemplateName != "Multi")
+          {
+            this._logger.LogDebugMessage(LogLevel.Warning, "Collection field set '" + fieldSetDefinition1.Name + "' is not derrived from Multi template", Array.Empty<object>());
+            return;
+          }
+        }
+        else
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding collection metadata definition '" + collection_definition.Id + "'", Array.Empty<object>());
+          if (target_view is ICustomFields customFields2)
+          {
+            // The new field set is cloned from the "Multi" template registered on this view, so
+            // the template must exist at this level; BaseGetBuiltinUploadFields registers it at
+            // the top and inside each Object down to the depth limit.
+            IReadOnlyFieldSetDefinition fieldSetDefinition2 = customFields2.Templates.FieldSets["Multi"];
+            fieldSetDefinition1 = customFields2.AddFieldSet(collection_definition.Id, fieldSetDefinition2, ValueRequiredTypes.None);
+          }
+          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
+          {
+            IFieldSetDefinition fieldSetDefinition3 = fieldSetDefinition2.Templates.FieldSets["Multi"];
+            fieldSetDefinition1 = fieldSetDefinition2.AddFieldSet(collection_definition.Id, fieldSetDefinition3, ValueRequiredTypes.None);
+          }
+          else
+            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+        }
+        // A collection definition describes one Member, which is filled into the Multi set as its
+        // element shape. If the set already existed with the Multi template, its missing members
+        // are still added here.
+        this.FillObject(new MetadataDefinitionModel[1]
+        {
+          collection_definition.Member
+        }, (IFieldsView<IFieldDefinitionObject>) fieldSetDefinition1);
+      }
+
+      private void AppendObject(
+        ObjectMetadataDefinitionModel object_definition,
+        IFieldsView<IFieldDefinitionObject> target_view)
+      {
+        IFieldSetDefinition fieldSetDefinition = (IFieldSetDefinition) null;
+        if (target_view.Contains(object_definition.Id))
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding object metadata definition '" + object_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
+          fieldSetDefinition = target_view[object_definition.Id] as IFieldSetDefinition;
+          // Only an existing field made from the Object template is reused for filling.
+          if (fieldSetDefinition.TemplateName != "Object")
+          {
+            this._logger.LogDebugMessage(LogLevel.Warning, "Object field set '" + fieldSetDefinition.Name + "' is not derrived from Object template", Array.Empty<object>());
+            return;
+          }
+        }
+        else
+        {
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding object metadata definition '" + object_definition.Id + "'", Array.Empty<object>());
+          if (target_view is ICustomFields customFields)
+          {
+            // Same as collections, but with the "Object" template, and every definition in Members
+            // is added.
+            IReadOnlyFieldSetDefinition fieldSetDefinition1 = customFields.Templates.FieldSets["Object"];
+            fieldSetDefinition = customFields.AddFieldSet(object_definition.Id, fieldSetDefinition1, ValueRequiredTypes.None);
+          }
+          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
+          {
+            IFieldSetDefinition fieldSetDefinition3 = fieldSetDefinition2.Templates.FieldSets["Object"];
+            fieldSetDefinition = fieldSetDefinition2.AddFieldSet(object_definition.Id, fieldSetDefinition3, ValueRequiredTypes.None);
+          }
+          else
+            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+        }
+        // Recursion follows the server's definition nesting. It is bounded only by that data, not
+        // by the template depth limit above.
+        this.FillObject((IEnumerable<MetadataDefinitionModel>) object_definition.Members, (IFieldsView<IFieldDefinitionObject>) fieldSetDefinition);
+      }
+
+      private void FillObject(
+        IEnumerable<MetadataDefinitionModel> child_metadata_definitions,
+        IFieldsView<IFieldDefinitionObject> object_view)
+      {
+        foreach (MetadataDefinitionModel childMetadataDefinition in child_metadata_definitions)
+        {
+          if (childMetadataDefinition is SingleMetadataDefinitionModel single_definition)
+            this.AppendSingle(single_definition, object_view);
+          else if (childMetadataDefinition is CollectionMetadataDefinitionModel collection_definition)
+            this.AppendCollection(collection_definition, object_view);
+          else if (childMetadataDefinition is ObjectMetadataDefinitionModel object_definition)
+            this.AppendObject(object_definition, object_view);
+        }
+      }
+    }
+  }
+}
