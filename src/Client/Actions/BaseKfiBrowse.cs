@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace PriraTor.Connectors.Norvetra.Client.Actions
 {
-	public abstract class BaseKfiBrowse
+	public abstract class BaseKfiBrowse : IKfiBrowse
 	{
 		internal readonly Connector _connector;
 

@@ -19,7 +19,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
     /// Registered with the host under the id "RiaUpload".
     /// </summary>
     [ActionDescriptor("RiaUpload", "Upload Document to RIA", Description = "Upload a Document to Remote Indexing Assistant.")]
-    class RiaUploadProvider : BaseUploadProvider
+    class RiaUploadProvider : BaseUploadProvider, IUploadDocument
     {
         public RiaUploadProvider(Connector connector) : base(connector)
         {
