@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using PriraTor.WebApps.Api;
 using PriraTor.WebApps.Metadata;
@@ -148,7 +150,7 @@ namespace PriraTor.WebApps.Pages.Indexing
                 ["fileName"] = file_name,
                 ["content"] = Convert.ToBase64String(bytes.ToArray()),
                 ["metadata"] = MetadataCollection.ToJson(metadata),
-                ["notes"] = JArray.FromObject(notes ?? Enumerable.Empty<Note>())
+                ["notes"] = JArray.FromObject(notes ?? Enumerable.Empty<Note>(), JsonSerializer.Create(new JsonSerializerSettings { Converters = { new StringEnumConverter() } }))
             };
             return (Guid)(await PostAsync("api/documents", body, cancellation_token).ConfigureAwait(false))["id"];
         }

@@ -107,8 +107,9 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
     public virtual IFieldSet GetConnectionFieldset(IContext context, IFieldSet upload_field_set)
     {
       IFieldSet connectionFieldset;
-      // Walks up to the root field set, which holds the connection-level fields.
-      for (connectionFieldset = upload_field_set; connectionFieldset.Parent != null; connectionFieldset = connectionFieldset.Parent)
+      // Walks up to the root field set, which holds the connection-level fields; a null field set
+      // (while editing settings) gives null.
+      for (connectionFieldset = upload_field_set; connectionFieldset?.Parent != null; connectionFieldset = connectionFieldset.Parent)
         ;
       return connectionFieldset;
     }

@@ -37,7 +37,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
             // from the upload field set.
             if (merge_settings)
             {
-                ret = ConnectionParamsDfa.From(upload_field_set)
+                ret = ConnectionParamsDfa.From(fields)
                     .MergeFrom(context, connection_settings)
                     .MergeFrom(context, upload_settings);
             }
@@ -45,7 +45,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
             {
                 // Without merging, the first valid source wins, in this order: upload fields,
                 // connection settings, upload settings.
-                ret = ConnectionParamsDfa.From(upload_field_set);
+                ret = ConnectionParamsDfa.From(fields);
                 ret = ConnectionParamsBase.IsValid(ret) ? ret : ConnectionParamsDfa.From(context, connection_settings);
                 ret = ConnectionParamsBase.IsValid(ret) ? ret : ConnectionParamsDfa.From(context, upload_settings);
                 // The certificate flag comes from the connection settings even when an earlier
