@@ -152,8 +152,8 @@ namespace PriraTor.Connectors.Norvetra.Tests
             Assert.Contains("Urgent is not a valid value for a Note Priority", _server.Log.ToString());
         }
 
-        [Fact]
-        public void ConnectionParametersComeFromFieldsThenConnectionThenUploadSettingsOrAllMerged()
+        /// <summary>A RIA provider with the connection and upload settings that it and the connector define.</summary>
+        private (Context, RiaUploadProvider, Settings, Settings) Defined()
         {
             var context = new Context(_server.Log);
             var provider = new RiaUploadProvider(new Connector());
@@ -161,6 +161,13 @@ namespace PriraTor.Connectors.Norvetra.Tests
             new Connector().SettingDefinitions(context, connection);
             var upload = new Settings();
             provider.SettingDefinitions(context, upload);
+            return (context, provider, connection, upload);
+        }
+
+        [Fact]
+        public void ConnectionParametersComeFromFieldsThenConnectionThenUploadSettingsOrAllMerged()
+        {
+            var (context, provider, connection, upload) = Defined();
             upload.AddTextSetting("ServerUrl", "", "", ConnectorTextBoxValidations.None, "upload-url", "", "");
             upload.AddTextSetting("ApiKey", "", "", ConnectorTextBoxValidations.None, "upload-key", "", "");
             upload.AddTextSetting("QueueTypeId", "", "", ConnectorTextBoxValidations.None, "Approval || " + TestServer.APPROVAL, "", "");
@@ -223,14 +230,9 @@ namespace PriraTor.Connectors.Norvetra.Tests
         [Fact]
         public void CustomFieldsBuilderKeepsExistingNames()
         {
-            var context = new Context(_server.Log);
-            var provider = new RiaUploadProvider(new Connector());
-            var connection = new Settings();
-            new Connector().SettingDefinitions(context, connection);
+            var (context, provider, connection, upload) = Defined();
             ((Setting)connection["ServerUrl"]).Value = _server.Url;
             ((Setting)connection["ApiKey"]).Value = "demo-key";
-            var upload = new Settings();
-            provider.SettingDefinitions(context, upload);
             var definition = new FieldSetDefinition("Upload");
             provider.GetBuiltinUploadFields(context, connection, upload, definition);
             var custom = new FieldSetDefinition("Custom") { Templates = definition.Templates };
