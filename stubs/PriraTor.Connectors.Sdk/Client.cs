@@ -116,8 +116,6 @@ namespace PriraTor.Connectors.Sdk.Client
     public class Setting : ISetting
     {
         public string Id { get; set; }
-        public string Name { get; set; }
-        public string Description { get; set; }
         public string Kind { get; set; }
         public string Value { get; set; }
         public string CheckedValue { get; set; }
@@ -145,17 +143,17 @@ namespace PriraTor.Connectors.Sdk.Client
 
         public void AddTextSetting(string id, string name, string description, ConnectorTextBoxValidations validation, string default_value, string category, string help)
         {
-            _settings.Add(new Setting { Id = id, Name = name, Description = description, Kind = "Text", Value = default_value });
+            _settings.Add(new Setting { Id = id, Kind = "Text", Value = default_value });
         }
 
         public void AddCheckBoxSetting(string id, string name, string description, string checked_value = "true", string unchecked_value = "false", bool default_checked = false, string category = "", string help = "")
         {
-            _settings.Add(new Setting { Id = id, Name = name, Description = description, Kind = "CheckBox", CheckedValue = checked_value, Value = default_checked ? checked_value : unchecked_value });
+            _settings.Add(new Setting { Id = id, Kind = "CheckBox", CheckedValue = checked_value, Value = default_checked ? checked_value : unchecked_value });
         }
 
         public void AddBrowseSetting(string id, string name, string description, ConnectorBrowseButtons buttons = ConnectorBrowseButtons.None, ConnectorEditModes edit_mode = ConnectorEditModes.None, string default_value = "", string category = "", string help = "")
         {
-            _settings.Add(new Setting { Id = id, Name = name, Description = description, Kind = "Browse", Value = default_value });
+            _settings.Add(new Setting { Id = id, Kind = "Browse", Value = default_value });
         }
 
         public IEnumerator<Setting> GetEnumerator() => _settings.GetEnumerator();

@@ -76,10 +76,7 @@ namespace PriraTor.Connectors.Sdk.UI.BrowseWindow.ViewModels
 
     public interface IViewerItem
     {
-        string Id { get; }
         string Name { get; }
-        object Tag { get; }
-        ContainerTypes ContainerType { get; }
         bool CanSelect { get; }
         object BaseObject { get; }
     }

@@ -105,7 +105,6 @@ namespace PriraTor.Connectors.Sdk.Client.Actions.Upload
         public string Name { get; set; }
         public string TemplateName { get; set; }
         public string DefaultValue { get; set; }
-        public string FieldType { get; set; }
     }
 
     /// <summary>
@@ -140,7 +139,7 @@ namespace PriraTor.Connectors.Sdk.Client.Actions.Upload
 
         public void AddField(string name, string default_value, bool read_only, IEnumerable<string> field_types, string field_type, int min_length = 0, int max_length = 0, ValueRequiredTypes value_required = ValueRequiredTypes.None, bool browsable = false)
         {
-            Items.Add(new FieldDefinition { Name = name, TemplateName = _holdsTemplates ? name : null, DefaultValue = default_value, FieldType = field_type });
+            Items.Add(new FieldDefinition { Name = name, TemplateName = _holdsTemplates ? name : null, DefaultValue = default_value });
         }
 
         public IFieldSetDefinition AddFieldSet(string name, IEnumerable<string> field_types, bool allow_new_items = false, ValueRequiredTypes value_required = ValueRequiredTypes.None)

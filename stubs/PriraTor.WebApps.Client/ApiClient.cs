@@ -12,12 +12,9 @@ namespace PriraTor.WebApps.Api
 {
     public class ApiException : Exception
     {
-        public ApiException(int status_code, string message) : base(message)
+        public ApiException(string message) : base(message)
         {
-            StatusCode = status_code;
         }
-
-        public int StatusCode { get; }
     }
 
     public abstract class ApiClient : IDisposable
@@ -55,7 +52,7 @@ namespace PriraTor.WebApps.Api
                 var json = string.IsNullOrEmpty(text) ? JValue.CreateNull() : JToken.Parse(text);
                 if (!response.IsSuccessStatusCode)
                 {
-                    throw new ApiException((int)response.StatusCode, (string)(json as JObject)?["message"] ?? response.ReasonPhrase);
+                    throw new ApiException((string)(json as JObject)?["message"] ?? response.ReasonPhrase);
                 }
                 return json;
             }

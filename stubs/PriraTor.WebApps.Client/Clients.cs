@@ -69,14 +69,12 @@ namespace PriraTor.WebApps.Pages.Indexing
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
-        public bool Shared { get; set; }
     }
 
     public class Queue
     {
         public Guid Id { get; set; }
         public string Name { get; set; }
-        public Guid TypeId { get; set; }
     }
 
     public enum Priority { Information, Low, Medium, High }

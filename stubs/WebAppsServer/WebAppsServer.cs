@@ -130,17 +130,17 @@ namespace WebAppsServer
                 case "GET api/pages/{id}/queue-types":
                     return FindPage(path[2], page => (200, new JArray(page["queueTypes"]
                         .Where(t => query("filter") != "shared" || (bool)t["shared"])
-                        .Select(t => new JObject { ["id"] = t["id"], ["name"] = t["name"], ["shared"] = t["shared"] }))));
+                        .Select(t => new JObject { ["id"] = t["id"], ["name"] = t["name"] }))));
                 case "GET api/queue-types/{id}/queues":
                     return FindQueueType(path[2], type => (200, new JArray(type["queues"]
                         .Where(q => query("name") == null || string.Equals((string)q["name"], query("name"), StringComparison.OrdinalIgnoreCase))
-                        .Select(q => QueueJson(type, q)))));
+                        .Select(QueueJson))));
                 case "POST api/queue-types/{id}/queues":
                     return FindQueueType(path[2], type =>
                     {
                         var queue = new JObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = body["name"] };
                         ((JArray)type["queues"]).Add(queue);
-                        return (200, QueueJson(type, queue));
+                        return (200, QueueJson(queue));
                     });
                 case "POST api/documents":
                     var queue_id = (string)body["target"]["QueueId"];
@@ -169,7 +169,7 @@ namespace WebAppsServer
 
         private IEnumerable<JToken> Pages => _store["pages"];
 
-        private static JObject QueueJson(JToken type, JToken queue) => new JObject { ["id"] = queue["id"], ["name"] = queue["name"], ["typeId"] = type["id"] };
+        private static JObject QueueJson(JToken queue) => new JObject { ["id"] = queue["id"], ["name"] = queue["name"] };
 
         private (int, JToken) FindPage(string id, Func<JToken, (int, JToken)> found)
         {

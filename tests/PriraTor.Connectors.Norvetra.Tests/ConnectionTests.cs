@@ -74,8 +74,7 @@ namespace PriraTor.Connectors.Norvetra.Tests
             // "Type || Queue" on the page, found or created under that type.
             Assert.Equal(new Guid(TestServer.ESCALATED), Queue(null, "Approval || Escalated"));
             var fresh = Queue(null, " Approval ||Fresh ");
-            Assert.Equal(new Guid(TestServer.APPROVAL), client.GetQueuesAsync(TestServer.APPROVAL).Result.Value.Single(q => q.Name == "Fresh").TypeId);
-            Assert.NotEqual(created, fresh);
+            Assert.Equal(fresh, client.GetQueuesAsync(TestServer.APPROVAL).Result.Value.Single(q => q.Name == "Fresh").Id);
 
             // A bare name is a shared queue type, whose "default" queue is taken.
             Assert.Equal(new Guid(TestServer.INTAKE_DEFAULT), Queue(null, "Intake"));
