@@ -118,6 +118,17 @@ namespace Host
         {
             var upload = action as IUploadDocument;
             ActionResult result;
+
+            // The builtin fields, then the custom fields that the plug-in builds on a field set of
+            // the top-level values.
+            (FieldSetDefinition, FieldSetDefinition) DefineFields(TextWriter report)
+            {
+                var definition = new FieldSetDefinition("Upload");
+                report.WriteLine("GetBuiltinUploadFields: " + Describe(upload.GetBuiltinUploadFields(context, connection_settings, action_settings, definition)));
+                var custom_fields = new FieldSetDefinition("Custom") { Templates = definition.Templates };
+                report.WriteLine("GetCustomUploadFields: " + Describe(upload.GetCustomUploadFields(context, connection_settings, action_settings, BuildFieldSet(definition, custom_fields, TopLevel(field_values)), custom_fields)));
+                return (definition, custom_fields);
+            }
             switch (command)
             {
                 case "settings":
@@ -131,10 +142,7 @@ namespace Host
                     return true;
                 case "fields":
                 {
-                    var definition = new FieldSetDefinition("Upload");
-                    output.WriteLine("GetBuiltinUploadFields: " + Describe(upload.GetBuiltinUploadFields(context, connection_settings, action_settings, definition)));
-                    var custom_fields = new FieldSetDefinition("Custom") { Templates = definition.Templates };
-                    output.WriteLine("GetCustomUploadFields: " + Describe(upload.GetCustomUploadFields(context, connection_settings, action_settings, BuildFieldSet(definition, custom_fields, TopLevel(field_values)), custom_fields)));
+                    var (definition, custom_fields) = DefineFields(output);
                     output.WriteLine("builtin:");
                     PrintDefinitions(output, definition, "  ");
                     output.WriteLine("templates:");
@@ -145,10 +153,7 @@ namespace Host
                 }
                 case "upload":
                 {
-                    var definition = new FieldSetDefinition("Upload");
-                    upload.GetBuiltinUploadFields(context, connection_settings, action_settings, definition);
-                    var custom_fields = new FieldSetDefinition("Custom") { Templates = definition.Templates };
-                    upload.GetCustomUploadFields(context, connection_settings, action_settings, BuildFieldSet(definition, custom_fields, TopLevel(field_values)), custom_fields);
+                    var (definition, custom_fields) = DefineFields(TextWriter.Null);
                     var references = new DocumentReferenceCollection();
                     result = upload.UploadDocument(context, connection_settings, action_settings, BuildFieldSet(definition, custom_fields, field_values), name, null, references, null);
                     output.WriteLine("UploadDocument: " + Describe(result));
