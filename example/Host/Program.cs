@@ -182,9 +182,16 @@ namespace Host
                 }
                 case "kfi":
                 {
+                    // The field is filled as its type asks: a dropdown from the values fetched, a
+                    // browse field through its dialog.
+                    var kfi = (IKfiBrowse)action;
                     var display_values = name == null ? new List<string>() : new List<string> { name };
-                    result = ((IKfiBrowse)action).ShowBrowseDialog(context, connection_settings, action_settings, display_values, new List<string>());
-                    output.WriteLine("ShowBrowseDialog: " + Describe(result));
+                    kfi.GetKfiFieldType(context, connection_settings, action_settings, out var field_type);
+                    var browse = field_type == KfiFieldTypes.Browse;
+                    result = browse
+                        ? kfi.ShowBrowseDialog(context, connection_settings, action_settings, display_values, new List<string>())
+                        : kfi.GetFieldValues(context, connection_settings, action_settings, display_values, new List<string>());
+                    output.WriteLine((browse ? "ShowBrowseDialog: " : "GetFieldValues: ") + Describe(result));
                     output.WriteLine("display values: " + string.Join(", ", display_values));
                     return result == ActionResult.Success;
                 }

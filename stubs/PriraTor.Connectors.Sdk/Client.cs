@@ -35,7 +35,7 @@ namespace PriraTor.Connectors.Sdk.Client
 
     public enum ConnectorEditModes { None }
 
-    public enum KfiFieldTypes { Dropdown }
+    public enum KfiFieldTypes { Dropdown, Browse }
 
     public interface IConnector
     {

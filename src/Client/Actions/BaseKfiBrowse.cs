@@ -35,7 +35,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
 
 		public ActionResult GetKfiFieldType(IContext context, ISettings connection_settings, ISettings kfi_field_settings, out KfiFieldTypes field_type)
 		{
-			field_type = KfiFieldTypes.Dropdown;
+			field_type = KfiFieldTypes.Browse;
 
 			return ActionResult.Success;
 		}
