@@ -38,6 +38,10 @@ namespace PriraTor.Connectors.Norvetra.Tests
             var (_, output) = _server.RunHost(Settings("PageId = Invoices || invoices\n"), "Intake\nOK\n", "kfi", "QueueTypeKfi");
             Assert.Equal("Path: Pages / RIA Pages / Invoices", TestServer.Lines(output)[1]);
             Assert.EndsWith("display values: Intake || " + TestServer.INTAKE, output.Trim());
+
+            // Without a page it opens at the RIA pages.
+            (_, output) = _server.RunHost(Settings(""), "Invoices\nIntake\nOK\n", "kfi", "QueueTypeKfi");
+            Assert.EndsWith("display values: Intake || " + TestServer.INTAKE, output.Trim());
         }
 
         [Fact]

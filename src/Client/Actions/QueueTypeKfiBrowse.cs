@@ -56,9 +56,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         protected override ActionResult ShowWindow(IContext context, BaseKfiSettings settings, INorvetraClient client, List<String> display_values, List<String> hidden_values)
         {
             var current_value = display_values.FirstOrDefault();
-            // This assumes a page id has already been chosen. If PageId did not deserialise, it is
-            // null here, unlike the settings handler, which guards with ?..
-            var breadcrumbs = new NorvetraRiaBreadcrumbs() { PageId = ((QueueTypeSettings)settings).PageId.Id };
+            // Without a page id (empty or not deserialised) the window opens at the RIA pages.
+            var breadcrumbs = new NorvetraRiaBreadcrumbs() { PageId = ((QueueTypeSettings)settings).PageId?.Id };
             QueueType qt;
             // Only an explicit true from the dialog counts as a pick. Cancel or close leaves the
             // field value untouched and returns ActionResult.Return.
