@@ -311,7 +311,7 @@ namespace PriraTor.Connectors.Norvetra.Library
 					var target = new Target(stage_id, queue_id, type_id,
 						page_id, item_id);
 
-					using (var stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open))
+					using (var stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
 					{
 						LogMessage(LogLevel.Debug, $"Attempting upload to PageId:{target.PageId} QueueId:{target.QueueId} StageId:{target.StageId}");
 						return ClientResult<Guid>.Ok(

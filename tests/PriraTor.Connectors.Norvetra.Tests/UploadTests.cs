@@ -37,7 +37,11 @@ namespace PriraTor.Connectors.Norvetra.Tests
         [Fact]
         public void RiaUploadSendsTheDocumentWithMetadataAndNotes()
         {
-            var (code, output) = RiaUpload("Queue By Name = Approval || Month End\nInvoiceNumber = INV-1\nTags/Tag = a\nTags#2:Multi/Tag = b\nSupplier/Name = Acme\nSupplier/Phones/Phone = 555\nNotes/N1:Note/Title = T\nNotes/N1:Note/Message = M\n");
+            // The document is held open by a reader meanwhile.
+            int code;
+            string output;
+            using (File.OpenRead(_document))
+                (code, output) = RiaUpload("Queue By Name = Approval || Month End\nInvoiceNumber = INV-1\nTags/Tag = a\nTags#2:Multi/Tag = b\nSupplier/Name = Acme\nSupplier/Phones/Phone = 555\nNotes/N1:Note/Title = T\nNotes/N1:Note/Message = M\n");
 
             Assert.Equal(0, code);
             var document = _server.Server.Documents.Single();
