@@ -256,6 +256,14 @@ namespace PriraTor.Connectors.Norvetra.Tests
             Assert.Equal(new[] { "Name", "Phones" }, ((FieldSetDefinition)custom["Supplier"]).Select(c => c.Name));
             Assert.Contains("Collection field set 'Tags' is not derrived from Multi template", _server.Log.ToString());
             Assert.Equal(ActionResult.Nothing, provider.GetCustomUploadFields(context, connection, upload, fields.BuiltinFieldSets["Notes"], custom));
+
+            // Single fields named as the server's collection and object stay single.
+            custom = new FieldSetDefinition("Custom") { Templates = definition.Templates };
+            custom.AddField("Tags", "", false, new[] { "String" }, "String");
+            custom.AddField("Supplier", "", false, new[] { "String" }, "String");
+            Assert.Equal(ActionResult.Success, provider.GetCustomUploadFields(context, connection, upload, fields, custom));
+            Assert.Equal(new[] { "Tags", "Supplier", "InvoiceNumber" }, custom.Select(c => c.Name));
+            Assert.Contains("Object field set 'Supplier' is not derrived from Object template", _server.Log.ToString());
         }
     }
 }

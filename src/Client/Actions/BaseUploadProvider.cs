@@ -555,10 +555,11 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
           this._logger.LogDebugMessage(LogLevel.Trace, "Not adding collection metadata definition '" + collection_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
           fieldSetDefinition1 = target_view[collection_definition.Id] as IFieldSetDefinition;
           // An existing field of the same name is reused only if it was made from the Multi
-          // template; anything else is left untouched and its members are not filled.
-          if (fieldSetDefinition1.TemplateName != "Multi")
+          // template; anything else, a single field too, is left untouched and its members are
+          // not filled.
+          if (fieldSetDefinition1?.TemplateName != "Multi")
           {
-            this._logger.LogDebugMessage(LogLevel.Warning, "Collection field set '" + fieldSetDefinition1.Name + "' is not derrived from Multi template", Array.Empty<object>());
+            this._logger.LogDebugMessage(LogLevel.Warning, "Collection field set '" + collection_definition.Id + "' is not derrived from Multi template", Array.Empty<object>());
             return;
           }
         }
@@ -599,10 +600,11 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         {
           this._logger.LogDebugMessage(LogLevel.Trace, "Not adding object metadata definition '" + object_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
           fieldSetDefinition = target_view[object_definition.Id] as IFieldSetDefinition;
-          // Only an existing field made from the Object template is reused for filling.
-          if (fieldSetDefinition.TemplateName != "Object")
+          // Only an existing field made from the Object template is reused for filling; a single
+          // field of the same name is left untouched.
+          if (fieldSetDefinition?.TemplateName != "Object")
           {
-            this._logger.LogDebugMessage(LogLevel.Warning, "Object field set '" + fieldSetDefinition.Name + "' is not derrived from Object template", Array.Empty<object>());
+            this._logger.LogDebugMessage(LogLevel.Warning, "Object field set '" + object_definition.Id + "' is not derrived from Object template", Array.Empty<object>());
             return;
           }
         }
