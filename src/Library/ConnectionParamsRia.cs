@@ -118,11 +118,11 @@ namespace PriraTor.Connectors.Norvetra.Library {
                     }
                 }
 
-                // There is no IsIgnored check here, so an ignored ItemId field still fills ItemId
-                // when it has a value.
                 if (ItemId == null) {
-                    if (string.IsNullOrEmpty(action_field_set.Fields[ITEM_ID]?.Value) == false) {
-                        ItemId =  ItemMonikerGuid.TryParseGuidAllowingNull(action_field_set.Fields[ITEM_ID]?.Value);
+                    if (action_field_set.Fields[ITEM_ID]?.IsIgnored == false) {
+                        if (string.IsNullOrEmpty(action_field_set.Fields[ITEM_ID]?.Value) == false) {
+                            ItemId =  ItemMonikerGuid.TryParseGuidAllowingNull(action_field_set.Fields[ITEM_ID]?.Value);
+                        }
                     }
                 }
 

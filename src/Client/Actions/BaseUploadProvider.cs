@@ -341,11 +341,10 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
               case "Multi":
                 CollectionMetadataItem multiFields = this.ReadMultiFields(customFieldSet);
                 IMetaDataItem metaDataItem;
-                if (values.TryGetValue(multiFields.Id, out metaDataItem))
+                // An entry from a single field of the same name is not merged; Add then throws on
+                // the duplicate name, as for Object sets.
+                if (values.TryGetValue(multiFields.Id, out metaDataItem) && metaDataItem is CollectionMetadataItem collectionMetadataItem)
                 {
-                  // The existing entry may come from a single field of the same name; then the
-                  // cast yields null and the merge cannot append to it.
-                  CollectionMetadataItem collectionMetadataItem = metaDataItem as CollectionMetadataItem;
                   foreach (IMetaDataItem metaDataItem1 in multiFields)
                     collectionMetadataItem.Add(metaDataItem1);
                   break;
