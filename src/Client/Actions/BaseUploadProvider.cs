@@ -20,8 +20,6 @@ using PriraTor.WebApps.Pages;
 using PriraTor.WebApps.Pages.Indexing;
 using PriraTor.Connectors.Sdk.UI.Shared.Common;
 
-#nullable disable
-
 namespace PriraTor.Connectors.Norvetra.Client.Actions
 {
   internal abstract class BaseUploadProvider
@@ -38,20 +36,20 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       // The browse handler is attached each time definitions are built; building them twice on the
       // same settings runs OnBrowseSetting twice per click.
       upload_settings.SettingBrowsing += new EventHandler<SettingBrowsingEventArgs>(this.OnBrowseSetting);
-      return BaseUploadProvider.BaseSettings.BaseSettingDefinitions(context, upload_settings);
+      return BaseSettings.BaseSettingDefinitions(context, upload_settings);
     }
 
     private void OnBrowseSetting(object sender, SettingBrowsingEventArgs e)
     {
       try
       {
-        BaseUploadProvider.BaseSettings baseSettings = new BaseUploadProvider.BaseSettings();
+        BaseSettings baseSettings = new BaseSettings();
         baseSettings.Load(e.ActionSettings);
         // No field set exists while editing settings, so connection parameters come from the
         // settings alone.
-        ConnectionParamsBase connectionParams = this.GetConnectionParams(baseSettings.MergeConnection, (IContext) e.Context, e.ConnectionSettings, e.ActionSettings, (IFieldSet) null);
+        ConnectionParamsBase connectionParams = this.GetConnectionParams(baseSettings.MergeConnection, e.Context, e.ConnectionSettings, e.ActionSettings, null);
         INorvetraClient client;
-        if (!this._connector.CreateClient((IContext) e.Context, connectionParams, out client))
+        if (!this._connector.CreateClient(e.Context, connectionParams, out client))
         {
           // Cancel keeps the old setting value when no client can be made.
           e.Cancel = true;
@@ -64,19 +62,18 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
           {
             // Both page kinds are browsable. No start item is passed here, unlike the field
             // browse, which opens on the current page.
-            BrowseWindowPresenter browseWindowPresenter = new BrowseWindowPresenter((IBrowseWindowBaseMediator)new NorvetraBrowseWindowMediator(client, BrowseTypes.DFA_PAGE, BrowseTypes.RIA_PAGE), (string) null);
-            IndexingPage result = (IndexingPage) null;
-            bool? nullable = DialogUtil.ShowBrowseWindow<BrowseWindowPresenter, IndexingPage>(browseWindowPresenter, e.Context, (ISetting) baseSettings.FormPosition, out result);
+            BrowseWindowPresenter browseWindowPresenter = new BrowseWindowPresenter(new NorvetraBrowseWindowMediator(client, BrowseTypes.DFA_PAGE, BrowseTypes.RIA_PAGE), null);
+            bool? dialogResult = DialogUtil.ShowBrowseWindow(browseWindowPresenter, e.Context, baseSettings.FormPosition, out IndexingPage result);
             // The dialog result is a nullable bool; only an explicit true (OK) is used, and both
             // cancel and close give no change.
-            if (nullable.GetValueOrDefault() == true & nullable.HasValue)
+            if (dialogResult == true)
             {
               ItemMonikerString itemMonikerString = new ItemMonikerString()
               {
-                Id = ((Page) result).Id,
-                Name = ((Page) result).Name
+                Id = result.Id,
+                Name = result.Name
               };
-              ((ILogger) e.Context).LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id, new object[0]);
+              e.Context.LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id);
               // The stored value is a serialised id and name pair, read back by
               // ItemMonikerString.DeserialiseOrNull in BaseSettings.Load.
               e.NewValue = itemMonikerString.Serialise();
@@ -86,8 +83,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       }
       catch (Exception ex)
       {
-        ((ILogger) e.Context).LogException(LogLevel.Critical, ex);
-        e.Context.LogUserErrorMessage("OnBrowseSetting Ex: " + ex.Message, Array.Empty<object>());
+        e.Context.LogException(LogLevel.Critical, ex);
+        e.Context.LogUserErrorMessage("OnBrowseSetting Ex: " + ex.Message);
         // Any failure cancels the browse, so a half-finished pick is never stored.
         e.Cancel = true;
       }
@@ -101,7 +98,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       ISettings upload_settings,
       IFieldSetDefinition upload_field_set)
     {
-      return BaseUploadProvider.BaseFields.BaseGetBuiltinUploadFields(context, connection_settings, upload_settings, upload_field_set);
+      return BaseFields.BaseGetBuiltinUploadFields(context, connection_settings, upload_settings, upload_field_set);
     }
 
     public virtual IFieldSet GetConnectionFieldset(IContext context, IFieldSet upload_field_set)
@@ -134,7 +131,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       try
       {
         INorvetraClient client;
-        BaseUploadProvider.BaseSettings settings = new BaseUploadProvider.BaseSettings();
+        BaseSettings settings = new BaseSettings();
         settings.Load(upload_settings);
         ConnectionParamsBase connection_params = this.GetConnectionParams(settings.MergeConnection, context, connection_settings, upload_settings, current_field_set);
         if (!this._connector.CreateClient(context, connection_params, out client))
@@ -152,7 +149,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
           // fields.
           if (uploadFields.Success)
           {
-            BaseUploadProvider.CustomFieldsBuilder builder = new BaseUploadProvider.CustomFieldsBuilder((ILogger) context);
+            CustomFieldsBuilder builder = new CustomFieldsBuilder(context);
             builder.Build(uploadFields.Value, custom_fields);
           }
           return ActionResult.Success;
@@ -161,8 +158,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       }
       catch (Exception ex)
       {
-        ((ILogger) context).LogException(LogLevel.Critical, ex);
-        context.LogUserErrorMessage("GetCustomUploadFields Ex: " + ex.Message, Array.Empty<object>());
+        context.LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("GetCustomUploadFields Ex: " + ex.Message);
         return ActionResult.Error;
       }
     }
@@ -177,7 +174,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
     {
       try
       {
-        BaseUploadProvider.BaseSettings settings = new BaseUploadProvider.BaseSettings();
+        BaseSettings settings = new BaseSettings();
         settings.Load(upload_settings);
         ConnectionParamsBase connectionParams = this.GetConnectionParams(settings.MergeConnection, context, connection_settings, upload_settings, current_field_set);
         INorvetraClient client;
@@ -188,8 +185,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       }
       catch (Exception ex)
       {
-        ((ILogger) context).LogException(LogLevel.Critical, ex);
-        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+        context.LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message);
         return ActionResult.Error;
       }
     }
@@ -198,7 +195,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       IContext context,
       INorvetraClient client,
       ConnectionParamsBase connection_params,
-      BaseUploadProvider.BaseSettings settings,
+      BaseSettings settings,
       string field_name,
       ref string field_value)
     {
@@ -207,16 +204,15 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         if (field_name == "PageId")
         {
           BrowseWindowPresenter browseWindowPresenter = new BrowseWindowPresenter(new NorvetraBrowseWindowMediator(client, BrowseTypes.DFA_PAGE, BrowseTypes.RIA_PAGE), connection_params.PageId?.Id);
-          IndexingPage result = (IndexingPage) null;
-          bool? nullable = DialogUtil.ShowBrowseWindow<BrowseWindowPresenter, IndexingPage>(browseWindowPresenter, context, (ISetting) settings.FormPosition, out result);
-          if (nullable.GetValueOrDefault() == true & nullable.HasValue)
+          bool? dialogResult = DialogUtil.ShowBrowseWindow(browseWindowPresenter, context, settings.FormPosition, out IndexingPage result);
+          if (dialogResult == true)
           {
             ItemMonikerString itemMonikerString = new ItemMonikerString()
             {
-              Id = ((Page) result).Id,
-              Name = ((Page) result).Name
+              Id = result.Id,
+              Name = result.Name
             };
-            ((ILogger) context).LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id, new object[0]);
+            context.LogDebugMessage(LogLevel.Trace, "Item returned = " + itemMonikerString.Id);
             field_value = itemMonikerString.Serialise();
             // Success means field_value changed; Nothing means it was left as it was, either
             // cancelled or not the PageId field.
@@ -227,8 +223,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       }
       catch (Exception ex)
       {
-        ((ILogger) context).LogException(LogLevel.Critical, ex);
-        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message, Array.Empty<object>());
+        context.LogException(LogLevel.Critical, ex);
+        context.LogUserErrorMessage("BrowseStaticFieldValue Ex: " + ex.Message);
         return ActionResult.Error;
       }
     }
@@ -252,8 +248,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       {
         this.FormPosition = action_settings[FORM_POSITION];
         // An empty or unreadable value gives a null PageId instead of an exception.
-        this.PageId = ItemMonikerString.DeserialiseOrNull(((ISettingBase)action_settings["PageId"]).Value);
-        this.MergeConnection = ((ISettingBase)action_settings[MERGE_CONNECTION]).Checked;
+        this.PageId = ItemMonikerString.DeserialiseOrNull(action_settings["PageId"].Value);
+        this.MergeConnection = action_settings[MERGE_CONNECTION].Checked;
       }
 
       public static bool BaseSettingDefinitions(IContext context, ISettings upload_settings)
@@ -275,15 +271,15 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       internal const string SINGLE = "Single";
       internal const string MULTI = "Multi";
       internal const string OBJECT = "Object";
-      internal static readonly string[] STRING_FIELD_TYPES = new string[1]
+      internal static readonly string[] STRING_FIELD_TYPES = new string[]
       {
         "String"
       };
-      internal static readonly string[] BOOLEAN_FIELD_TYPES = new string[1]
+      internal static readonly string[] BOOLEAN_FIELD_TYPES = new string[]
       {
         "Boolean"
       };
-      internal static readonly string[] ALL_FIELD_TYPES = new string[2]
+      internal static readonly string[] ALL_FIELD_TYPES = new string[]
       {
         "String",
         "Boolean"
@@ -299,12 +295,12 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         IFieldSet field_set = null)
       {
         field_set = field_set ?? this.ActionFieldSet;
-        string s = field_set.Fields[field_name].Value;
+        string value = field_set.Fields[field_name].Value;
         // Null and empty values are both replaced by the default, so a field left blank cannot be
         // told apart from one never filled.
-        if (string.IsNullOrEmpty(s))
-          s = default_value;
-        return s;
+        if (string.IsNullOrEmpty(value))
+          value = default_value;
+        return value;
       }
 
       public BaseFields(IFieldSet action_field_set)
@@ -321,51 +317,51 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       {
         // Keys compare without regard to case, so two custom fields whose names differ only in
         // case collide, and Dictionary.Add throws on that duplicate.
-        Dictionary<string, IMetaDataItem> values = new Dictionary<string, IMetaDataItem>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
-        foreach (ITargetField customField in (IEnumerable<ITargetField>)field_set.CustomFields)
+        Dictionary<string, IMetaDataItem> values = new Dictionary<string, IMetaDataItem>(StringComparer.OrdinalIgnoreCase);
+        foreach (ITargetField customField in field_set.CustomFields)
         {
           if (!customField.IsIgnored)
           {
-            SingleMetadataItem singleFields = this.ReadSingleFields(customField);
-            values.Add(singleFields.Id, (IMetaDataItem)singleFields);
+            SingleMetadataItem singleItem = this.ReadSingleFields(customField);
+            values.Add(singleItem.Id, singleItem);
           }
         }
-        foreach (IFieldSet customFieldSet in (IEnumerable<IFieldSet>)field_set.CustomFieldSets)
+        foreach (IFieldSet customFieldSet in field_set.CustomFieldSets)
         {
           if (!customFieldSet.IsIgnored)
           {
-            switch (((IReadOnlyFieldDefinitionObject)customFieldSet.Definition).TemplateName)
+            switch (customFieldSet.Definition.TemplateName)
             {
               // Several Multi sets with the same name are merged into one collection, items
               // appended in set order, instead of colliding on Add.
-              case "Multi":
-                CollectionMetadataItem multiFields = this.ReadMultiFields(customFieldSet);
-                IMetaDataItem metaDataItem;
+              case MULTI:
+                CollectionMetadataItem collectionItem = this.ReadMultiFields(customFieldSet);
+                IMetaDataItem existingItem;
                 // An entry from a single field of the same name is not merged; Add then throws on
                 // the duplicate name, as for Object sets.
-                if (values.TryGetValue(multiFields.Id, out metaDataItem) && metaDataItem is CollectionMetadataItem collectionMetadataItem)
+                if (values.TryGetValue(collectionItem.Id, out existingItem) && existingItem is CollectionMetadataItem collectionMetadataItem)
                 {
-                  foreach (IMetaDataItem metaDataItem1 in multiFields)
-                    collectionMetadataItem.Add(metaDataItem1);
+                  foreach (IMetaDataItem item in collectionItem)
+                    collectionMetadataItem.Add(item);
                   break;
                 }
-                values.Add(multiFields.Id, (IMetaDataItem)multiFields);
+                values.Add(collectionItem.Id, collectionItem);
                 break;
-              case "Object":
-                ObjectMetadataItem objectFields = this.ReadObjectFields(customFieldSet);
+              case OBJECT:
+                ObjectMetadataItem objectItem = this.ReadObjectFields(customFieldSet);
                 // Object sets are not merged; a second item with the same name throws.
-                values.Add(objectFields.Id, (IMetaDataItem)objectFields);
+                values.Add(objectItem.Id, objectItem);
                 break;
             }
           }
         }
         // Output order follows the dictionary's values, not the order of the field definitions.
-        return (IMetadataCollection)new MetadataCollection((IEnumerable<IMetaDataItem>)values.Values);
+        return new MetadataCollection(values.Values);
       }
 
       public SingleMetadataItem ReadSingleFields(ITargetField field)
       {
-        return new SingleMetadataItem(field.Name, (string)null)
+        return new SingleMetadataItem(field.Name, null)
         {
           Name = field.Name,
           Value = field.Value
@@ -375,27 +371,25 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       public CollectionMetadataItem ReadMultiFields(IFieldSet field_view)
       {
         List<IMetaDataItem> values = new List<IMetaDataItem>();
-        foreach (IFieldObject field1 in (IEnumerable<IFieldObject>)field_view)
+        foreach (IFieldObject field in field_view)
         {
-          if (!field1.IsIgnored)
+          if (!field.IsIgnored)
           {
-            if (field1 is ITargetField field2)
+            if (field is ITargetField targetField)
             {
-              SingleMetadataItem singleFields = this.ReadSingleFields(field2);
-              values.Add((IMetaDataItem)singleFields);
+              values.Add(this.ReadSingleFields(targetField));
             }
-            else if (field1 is IFieldSet field4)
+            else if (field is IFieldSet fieldSet)
             {
               // Inside a Multi only Object sets may be nested; any other template stops the whole
               // read with an exception.
-              if (field4.Definition.TemplateName != "Object")
+              if (fieldSet.Definition.TemplateName != OBJECT)
                 throw new Exception("Invalid template type, only object is supported");
-              ObjectMetadataItem objectFields = this.ReadObjectFields(field4);
-              values.Add((IMetaDataItem)objectFields);
+              values.Add(this.ReadObjectFields(fieldSet));
             }
           }
         }
-        return new CollectionMetadataItem(field_view.Name, (IEnumerable<IMetaDataItem>)values)
+        return new CollectionMetadataItem(field_view.Name, values)
         {
           Name = field_view.Name
         };
@@ -409,29 +403,23 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         };
         // Plain fields of an object are taken even when marked ignored; only child sets are
         // checked for IsIgnored.
-        foreach (ITargetField field in (IEnumerable<ITargetField>)field_set.Fields)
+        foreach (ITargetField field in field_set.Fields)
         {
-          SingleMetadataItem singleFields = this.ReadSingleFields(field);
-          objectMetadataItem.Add((IMetaDataItem)singleFields);
+          objectMetadataItem.Add(this.ReadSingleFields(field));
         }
         // Child sets are taken in natural name order, so "Item2" comes before "Item10", which
         // gives collection items a steady order.
-        foreach (IFieldSet fieldSet in field_set.FieldSets.OrderBy<IFieldSet, string>((Func<IFieldSet, string>)(i => i.Name), (IComparer<string>)new NaturalComparer()))
+        foreach (IFieldSet fieldSet in field_set.FieldSets.OrderBy(i => i.Name, new NaturalComparer()))
         {
           if (!fieldSet.IsIgnored)
           {
-            string templateName = fieldSet.Definition.TemplateName;
-            ObjectMetadataItem fields1;
-            CollectionMetadataItem fields2;
-            switch (templateName)
+            switch (fieldSet.Definition.TemplateName)
             {
-              case "Multi":
-                fields2 = this.ReadMultiFields(fieldSet);
-                objectMetadataItem.Add((IMetaDataItem)fields2);
+              case MULTI:
+                objectMetadataItem.Add(this.ReadMultiFields(fieldSet));
                 break;
-              case "Object":
-                fields1 = this.ReadObjectFields(fieldSet);
-                objectMetadataItem.Add((IMetaDataItem)fields1);
+              case OBJECT:
+                objectMetadataItem.Add(this.ReadObjectFields(fieldSet));
                 break;
             }
           }
@@ -446,18 +434,18 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         IFieldSetDefinition upload_field_set)
       {
         // Upload fields take only string values, though Boolean type lists are also declared.
-        upload_field_set.AvailableFieldTypes = (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES;
+        upload_field_set.AvailableFieldTypes = STRING_FIELD_TYPES;
         // Users may type their own field names besides the built-ins and those made from page
         // metadata.
         upload_field_set.AllowArbitraryFieldNameEntry = true;
-        upload_field_set.AddField("ServerUrl", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
-        upload_field_set.AddField("ApiKey", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
+        upload_field_set.AddField("ServerUrl", "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None, true);
+        upload_field_set.AddField("ApiKey", "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None, true);
         // PageId has a null default here while the other built-ins use an empty string.
-        upload_field_set.AddField("PageId", (string)null, false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, true);
+        upload_field_set.AddField("PageId", null, false, STRING_FIELD_TYPES, FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None, true);
 
         static void AppendSingleTemplate(IFieldTemplates templates)
         {
-          templates.AddField("Single", "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None);
+          templates.AddField(SINGLE, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None);
         }
 
         // Multi and Object call each other, so depth is what stops the template nesting. Starting
@@ -468,7 +456,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         {
           if (depth > 3)
             return;
-          IFieldSetDefinition fieldSet = templates.AddFieldSet("Multi", (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
+          IFieldSetDefinition fieldSet = templates.AddFieldSet(MULTI, STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
           ++depth;
           AppendObjectTemplate(fieldSet.Templates, depth);
         }
@@ -477,7 +465,7 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         {
           if (depth > 3)
             return;
-          IFieldSetDefinition fieldSet = templates.AddFieldSet("Object", (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
+          IFieldSetDefinition fieldSet = templates.AddFieldSet(OBJECT, STRING_FIELD_TYPES, true, ValueRequiredTypes.None);
           ++depth;
           AppendSingleTemplate(fieldSet.Templates);
           AppendMultiTemplate(fieldSet.Templates, depth);
@@ -491,9 +479,9 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         return ActionResult.Success;
       }
 
-      internal static void df(IFieldTemplates templates)
-      {        
-        templates.AddField("Single", "", false, (IEnumerable<string>) BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None);
+      internal static void AppendSingleTemplate(IFieldTemplates templates)
+      {
+        templates.AddField(SINGLE, "", false, STRING_FIELD_TYPES, FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None);
       }
     }
 
@@ -504,14 +492,14 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
       public CustomFieldsBuilder(ILogger logger)
       {
         // The logger is required because every append step writes a trace line.
-        this._logger = logger != null ? logger : throw new ArgumentNullException(nameof (logger));
+        this._logger = logger ?? throw new ArgumentNullException(nameof(logger));
       }
 
       public void Build(
         IEnumerable<MetadataDefinitionModel> metadata_definitions,
         ICustomFields target_view)
       {
-        this.FillObject(metadata_definitions, (IFieldsView<IFieldDefinitionObject>) target_view);
+        this.FillObject(metadata_definitions, target_view);
       }
 
       private static void ThrowUnsupportedFieldViewTypeException(
@@ -530,17 +518,17 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         // as they are, so running the build again adds only what is missing.
         if (target_view.Contains(single_definition.Id))
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Skipping single metadata definition '" + single_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
+          this._logger.LogDebugMessage(LogLevel.Trace, "Skipping single metadata definition '" + single_definition.Id + "', a custom field with this name already exists");
         }
         else
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Adding single metadata definition '" + single_definition.Id + "'", Array.Empty<object>());
-          if (target_view is ICustomFields customFields2)
-            customFields2.AddField(single_definition.Id, "", false, (IEnumerable<string>)BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, false);
-          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
-            fieldSetDefinition2.AddField(single_definition.Id, "", false, (IEnumerable<string>) BaseUploadProvider.BaseFields.STRING_FIELD_TYPES, "String", 0, 0, ValueRequiredTypes.None, false);
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding single metadata definition '" + single_definition.Id + "'");
+          if (target_view is ICustomFields customFields)
+            customFields.AddField(single_definition.Id, "", false, BaseFields.STRING_FIELD_TYPES, BaseFields.FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None, false);
+          else if (target_view is IFieldSetDefinition parentDefinition)
+            parentDefinition.AddField(single_definition.Id, "", false, BaseFields.STRING_FIELD_TYPES, BaseFields.FIELD_TYPE_STRING, 0, 0, ValueRequiredTypes.None, false);
           else
-            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+            ThrowUnsupportedFieldViewTypeException(target_view);
         }
       }
 
@@ -548,86 +536,86 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
         CollectionMetadataDefinitionModel collection_definition,
         IFieldsView<IFieldDefinitionObject> target_view)
       {
-        IFieldSetDefinition fieldSetDefinition1 = (IFieldSetDefinition) null;
+        IFieldSetDefinition fieldSetDefinition = null;
         if (target_view.Contains(collection_definition.Id))
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding collection metadata definition '" + collection_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
-          fieldSetDefinition1 = target_view[collection_definition.Id] as IFieldSetDefinition;
+          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding collection metadata definition '" + collection_definition.Id + "', a custom field with this name already exists");
+          fieldSetDefinition = target_view[collection_definition.Id] as IFieldSetDefinition;
           // An existing field of the same name is reused only if it was made from the Multi
           // template; anything else, a single field too, is left untouched and its members are
           // not filled.
-          if (fieldSetDefinition1?.TemplateName != "Multi")
+          if (fieldSetDefinition?.TemplateName != BaseFields.MULTI)
           {
-            this._logger.LogDebugMessage(LogLevel.Warning, "Collection field set '" + collection_definition.Id + "' is not derrived from Multi template", Array.Empty<object>());
+            this._logger.LogDebugMessage(LogLevel.Warning, "Collection field set '" + collection_definition.Id + "' is not derrived from Multi template");
             return;
           }
         }
         else
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Adding collection metadata definition '" + collection_definition.Id + "'", Array.Empty<object>());
-          if (target_view is ICustomFields customFields2)
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding collection metadata definition '" + collection_definition.Id + "'");
+          if (target_view is ICustomFields customFields)
           {
             // The new field set is cloned from the "Multi" template registered on this view, so
             // the template must exist at this level; BaseGetBuiltinUploadFields registers it at
             // the top and inside each Object down to the depth limit.
-            IReadOnlyFieldSetDefinition fieldSetDefinition2 = customFields2.Templates.FieldSets["Multi"];
-            fieldSetDefinition1 = customFields2.AddFieldSet(collection_definition.Id, fieldSetDefinition2, ValueRequiredTypes.None);
+            IReadOnlyFieldSetDefinition template = customFields.Templates.FieldSets[BaseFields.MULTI];
+            fieldSetDefinition = customFields.AddFieldSet(collection_definition.Id, template, ValueRequiredTypes.None);
           }
-          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
+          else if (target_view is IFieldSetDefinition parentDefinition)
           {
-            IFieldSetDefinition fieldSetDefinition3 = fieldSetDefinition2.Templates.FieldSets["Multi"];
-            fieldSetDefinition1 = fieldSetDefinition2.AddFieldSet(collection_definition.Id, fieldSetDefinition3, ValueRequiredTypes.None);
+            IFieldSetDefinition template = parentDefinition.Templates.FieldSets[BaseFields.MULTI];
+            fieldSetDefinition = parentDefinition.AddFieldSet(collection_definition.Id, template, ValueRequiredTypes.None);
           }
           else
-            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+            ThrowUnsupportedFieldViewTypeException(target_view);
         }
         // A collection definition describes one Member, which is filled into the Multi set as its
         // element shape. If the set already existed with the Multi template, its missing members
         // are still added here.
-        this.FillObject(new MetadataDefinitionModel[1]
+        this.FillObject(new MetadataDefinitionModel[]
         {
           collection_definition.Member
-        }, (IFieldsView<IFieldDefinitionObject>) fieldSetDefinition1);
+        }, fieldSetDefinition);
       }
 
       private void AppendObject(
         ObjectMetadataDefinitionModel object_definition,
         IFieldsView<IFieldDefinitionObject> target_view)
       {
-        IFieldSetDefinition fieldSetDefinition = (IFieldSetDefinition) null;
+        IFieldSetDefinition fieldSetDefinition = null;
         if (target_view.Contains(object_definition.Id))
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding object metadata definition '" + object_definition.Id + "', a custom field with this name already exists", Array.Empty<object>());
+          this._logger.LogDebugMessage(LogLevel.Trace, "Not adding object metadata definition '" + object_definition.Id + "', a custom field with this name already exists");
           fieldSetDefinition = target_view[object_definition.Id] as IFieldSetDefinition;
           // Only an existing field made from the Object template is reused for filling; a single
           // field of the same name is left untouched.
-          if (fieldSetDefinition?.TemplateName != "Object")
+          if (fieldSetDefinition?.TemplateName != BaseFields.OBJECT)
           {
-            this._logger.LogDebugMessage(LogLevel.Warning, "Object field set '" + object_definition.Id + "' is not derrived from Object template", Array.Empty<object>());
+            this._logger.LogDebugMessage(LogLevel.Warning, "Object field set '" + object_definition.Id + "' is not derrived from Object template");
             return;
           }
         }
         else
         {
-          this._logger.LogDebugMessage(LogLevel.Trace, "Adding object metadata definition '" + object_definition.Id + "'", Array.Empty<object>());
+          this._logger.LogDebugMessage(LogLevel.Trace, "Adding object metadata definition '" + object_definition.Id + "'");
           if (target_view is ICustomFields customFields)
           {
             // Same as collections, but with the "Object" template, and every definition in Members
             // is added.
-            IReadOnlyFieldSetDefinition fieldSetDefinition1 = customFields.Templates.FieldSets["Object"];
-            fieldSetDefinition = customFields.AddFieldSet(object_definition.Id, fieldSetDefinition1, ValueRequiredTypes.None);
+            IReadOnlyFieldSetDefinition template = customFields.Templates.FieldSets[BaseFields.OBJECT];
+            fieldSetDefinition = customFields.AddFieldSet(object_definition.Id, template, ValueRequiredTypes.None);
           }
-          else if (target_view is IFieldSetDefinition fieldSetDefinition2)
+          else if (target_view is IFieldSetDefinition parentDefinition)
           {
-            IFieldSetDefinition fieldSetDefinition3 = fieldSetDefinition2.Templates.FieldSets["Object"];
-            fieldSetDefinition = fieldSetDefinition2.AddFieldSet(object_definition.Id, fieldSetDefinition3, ValueRequiredTypes.None);
+            IFieldSetDefinition template = parentDefinition.Templates.FieldSets[BaseFields.OBJECT];
+            fieldSetDefinition = parentDefinition.AddFieldSet(object_definition.Id, template, ValueRequiredTypes.None);
           }
           else
-            BaseUploadProvider.CustomFieldsBuilder.ThrowUnsupportedFieldViewTypeException(target_view);
+            ThrowUnsupportedFieldViewTypeException(target_view);
         }
         // Recursion follows the server's definition nesting. It is bounded only by that data, not
         // by the template depth limit above.
-        this.FillObject((IEnumerable<MetadataDefinitionModel>) object_definition.Members, (IFieldsView<IFieldDefinitionObject>) fieldSetDefinition);
+        this.FillObject(object_definition.Members, fieldSetDefinition);
       }
 
       private void FillObject(
