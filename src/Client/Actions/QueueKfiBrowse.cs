@@ -70,9 +70,9 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
                 // from the values saved there.
                 var settings = new QueueSettings();
                 settings.Load(e.Context, e.ConnectionSettings);
-                var p = ConnectionParamsBase.From(e.Context, e.ConnectionSettings);
+                var connection_params = ConnectionParamsBase.From(e.Context, e.ConnectionSettings);
 
-                if (!_connector.CreateClient(e.Context, p, out var client))
+                if (!_connector.CreateClient(e.Context, connection_params, out var client))
                 {
                     // Cancelling tells the settings editor that no new value was chosen.
                     e.Cancel = true;

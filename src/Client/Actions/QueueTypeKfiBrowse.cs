@@ -124,8 +124,8 @@ namespace PriraTor.Connectors.Norvetra.Client.Actions
                 var connection_params = ConnectionParamsBase.From(e.Context, e.ConnectionSettings);
                 // A false result from CreateClient means no usable client, so the browse is
                 // cancelled before any window opens.
-                var noClientExceededLimits = _connector.CreateClient(e.Context, connection_params, out var client);
-                if (!noClientExceededLimits)
+                var client_created = _connector.CreateClient(e.Context, connection_params, out var client);
+                if (!client_created)
                 {
                     e.Cancel = true;
                     return;
