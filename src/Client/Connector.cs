@@ -151,7 +151,7 @@ namespace PriraTor.Connectors.Norvetra.Client
 			// returned.
 			client = null;
 
-			if (!PriraTor.Connectors.Norvetra.Library.ConnectionParamsBase.IsValid(connection_params))
+			if (!ConnectionParamsBase.IsValid(connection_params))
 			{
 				context.LogDebugMessage(Sdk.Core.LogLevel.Warning, "Connection settings are invalid");
 
@@ -162,7 +162,7 @@ namespace PriraTor.Connectors.Norvetra.Client
 			{
 				// A missing certificate setting counts as false, so certificate errors are not
 				// ignored unless it is set.
-				var norvetra_client = new PriraTor.Connectors.Norvetra.Library.NorvetraClient(context, connection_params.IgnoreSSLCertificateErrors ?? false);
+				var norvetra_client = new NorvetraClient(context, connection_params.IgnoreSSLCertificateErrors ?? false);
 
 				// Runs the connect on the thread pool and blocks for its result, so a synchronous
 				// caller gets a bool. A failure inside the task surfaces as an AggregateException,

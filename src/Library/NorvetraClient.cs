@@ -289,9 +289,7 @@ namespace PriraTor.Connectors.Norvetra.Library
 				LogMessage(LogLevel.Info, "No type id provided when trying to create queue.");
 				return ClientResult<Queue>.Error("No type id provided when trying to create queue.");
 			}
-			var guid = new Guid($"{type_id.Value}");
-
-			queue = await indexingClient.CreateQueue(guid, name, cancellation_token).ConfigureAwait(false);
+			queue = await indexingClient.CreateQueue(type_id.Value, name, cancellation_token).ConfigureAwait(false);
 			return ClientResult<Queue>.Ok(queue);
 		}
 

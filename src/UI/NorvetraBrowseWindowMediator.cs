@@ -74,8 +74,7 @@ namespace PriraTor.Connectors.Norvetra.UI
                             var queue = (await Client.GetQueuesAsync($"{RiaBreadcrumbs.QueueTypeId.Id}").ConfigureAwait(false))
                                 .Value.First(x => x.Id == RiaBreadcrumbs.QueueId.Id);
 
-                            var queues = FromObject(queue);
-                            viewer_items.Insert(0, queues);
+                            viewer_items.Insert(0, FromObject(queue));
                         }
 
                         // A queue type is only restored together with its page id, since the
@@ -83,8 +82,7 @@ namespace PriraTor.Connectors.Norvetra.UI
                         var queue_type = (await Client.GetQueueTypesAsync(RiaBreadcrumbs.PageId).ConfigureAwait(false))
                             .Value.First(x => x.Id == RiaBreadcrumbs.QueueTypeId.Id);
 
-                        var queue_types = FromObject(queue_type);
-                        viewer_items.Insert(0, queue_types);
+                        viewer_items.Insert(0, FromObject(queue_type));
                     }
 
                     if (RiaBreadcrumbs.PageId != null)
@@ -92,17 +90,14 @@ namespace PriraTor.Connectors.Norvetra.UI
                         var ria_page = (await Client.GetRiaPagesAsync().ConfigureAwait(false))
                             .Value.First(x => x.Id == RiaBreadcrumbs.PageId);
 
-                        var ria_pages = FromObject(ria_page);
-                        viewer_items.Insert(0, ria_pages);
+                        viewer_items.Insert(0, FromObject(ria_page));
                     }
 
-                    var riaRoot = new NorvetraViewerItemRiaRoot();                    
-                    viewer_items.Insert(0, riaRoot);
+                    viewer_items.Insert(0, new NorvetraViewerItemRiaRoot());
                 }
 
 
-                var root = new NorvetraViewerItemRoot();
-                viewer_items.Insert(0, root);
+                viewer_items.Insert(0, new NorvetraViewerItemRoot());
             }
             catch (Exception ex)
             {
