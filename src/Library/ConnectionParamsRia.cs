@@ -93,8 +93,7 @@ namespace PriraTor.Connectors.Norvetra.Library {
         }
 
         /// <summary>
-        /// Same order and rules as the settings overload. Ignored fields are skipped, except
-        /// ItemId, which is read even when it is marked ignored.
+        /// Same order and rules as the settings overload. Ignored fields are skipped.
         /// </summary>
         public new ConnectionParamsRia MergeFrom(IFieldSet action_field_set) {
 
