@@ -11,12 +11,10 @@ using PriraTor.Connectors.Sdk.Client.Actions.Upload;
 using PriraTor.Connectors.Sdk.Common;
 using PriraTor.Connectors.Sdk.Core;
 using PriraTor.Connectors.Sdk.UI;
-using PriraTor.Connectors.Sdk.UI.BrowseWindow;
 using PriraTor.Connectors.Sdk.UI.BrowseWindow.Presenters;
 using PriraTor.WebApps.Api;
 using PriraTor.WebApps.Metadata;
 using PriraTor.WebApps.Metadata.Values;
-using PriraTor.WebApps.Pages;
 using PriraTor.WebApps.Pages.Indexing;
 using PriraTor.Connectors.Sdk.UI.Shared.Common;
 
